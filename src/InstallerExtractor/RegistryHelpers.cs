@@ -1,0 +1,58 @@
+using System;
+using Microsoft.Win32;
+
+namespace InstallerExtractor
+{
+    internal static class RegistryHelpers
+    {
+        private static readonly Lazy<RegistryView> RegistryViewFactory = new Lazy<RegistryView>
+            (
+            () => Environment.Is64BitOperatingSystem
+                          ? RegistryView.Registry64
+                          : RegistryView.Registry32
+            );
+
+        private static RegistryView SystemView => RegistryViewFactory.Value;
+
+        public static RegistryKey GetRegistryKey(string keyPath, RegistryView view, bool rights = false)
+        {
+            var rkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
+            return string.IsNullOrEmpty(keyPath)
+                       ? rkey
+                       : rkey.OpenSubKey(keyPath, rights);
+        }
+
+        public static object GetRegistryValue(string keyPath, string keyName, RegistryView view)
+        {
+            var rkey = GetRegistryKey(keyPath, view);
+            return rkey.GetValue(keyName);
+        }
+
+        public static void SetValueRegistryKey(string keyPath,
+                                               string keyName,
+                                               string value,
+                                               RegistryView view,
+                                               RegistryValueKind kind)
+        {
+            var rkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
+            var key = rkey.CreateSubKey(keyPath);
+            key?.SetValue(keyName, value, kind);
+        }
+
+        public static void SetStringValue(string keyPath, string keyName, string value)
+        {
+            var rView = (GetRegistryKey32(keyPath) ?? GetRegistryKey(keyPath)).View;
+            SetValueRegistryKey(keyPath, keyName, value, rView, RegistryValueKind.String);
+        }
+
+        public static RegistryKey GetRegistryKey(string keyPath, bool rights = false)
+        {
+            return GetRegistryKey(keyPath, SystemView, rights);
+        }
+
+        public static RegistryKey GetRegistryKey32(string keyPath, bool rights = false)
+        {
+            return GetRegistryKey(keyPath, RegistryView.Registry32, rights);
+        }
+    }
+}
