@@ -55,6 +55,11 @@ namespace InstallerExtractor
             return !(string.IsNullOrWhiteSpace(value) || string.IsNullOrEmpty(value));
         }
 
+        public static string FirstCharToUpper(this string value)
+        {
+            return string.IsNullOrEmpty(value) ? value : char.ToUpperInvariant(value[0]) + value.Substring(1);
+        }
+
         public static string EncryptGuidName(this string name)
         {
             try
