@@ -12,14 +12,14 @@ namespace InstallerExtractor.Tests
     [Collection(nameof(TestEnvironment))]
     public sealed class RunnerTests
     {
-        private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{5D1F3C2A-0B7E-4F6A-9C1D-2E8B7A6F4C3D}";
-        private const string RunOnce = @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce";
         private const string BundleId = "{5D1F3C2A-0B7E-4F6A-9C1D-2E8B7A6F4C3D}";
+        private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + BundleId;
+        private const string RunOnce = @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce";
 
         [Fact]
         public void DiskSpaceIsCheckedAgainstTheEmbeddedBundle()
         {
-            Assert.Equal("MZ", new string(WixToolsetResources.Boot.Take(2).Select(b => (char) b).ToArray()));
+            Assert.Equal(new[] { (byte) 'M', (byte) 'Z' }, WixToolsetResources.Boot.Take(2));
             // Runner is not disposed: Dispose reaches the WPF window service, which Mono can't load.
             Assert.True(new Runner(LogWrapper.Instance.Options, new string[0]).CheckMemory());
         }

@@ -24,8 +24,8 @@ namespace InstallerExtractor.PInvokeImplementation.Definitions.WinTrust
     {
         public uint StructSize = (uint) Marshal.SizeOf(typeof(WinTrustFileInfo));
         public string FilePath;
-        public IntPtr File = IntPtr.Zero;
-        public IntPtr KnownSubject = IntPtr.Zero;
+        public IntPtr File;
+        public IntPtr KnownSubject;
     }
 
     /// <summary>
@@ -35,17 +35,17 @@ namespace InstallerExtractor.PInvokeImplementation.Definitions.WinTrust
     internal sealed class WinTrustData
     {
         public uint StructSize = (uint) Marshal.SizeOf(typeof(WinTrustData));
-        public IntPtr PolicyCallbackData = IntPtr.Zero;
-        public IntPtr SipClientData = IntPtr.Zero;
+        public IntPtr PolicyCallbackData;
+        public IntPtr SipClientData;
         public uint UiChoice = 2; // WTD_UI_NONE
         public uint RevocationChecks; // WTD_REVOKE_NONE or WTD_REVOKE_WHOLECHAIN
         public uint UnionChoice = 1; // WTD_CHOICE_FILE
         public IntPtr FileInfo;
         public uint StateAction; // WTD_STATEACTION_IGNORE
-        public IntPtr StateData = IntPtr.Zero;
-        public IntPtr UrlReference = IntPtr.Zero;
+        public IntPtr StateData;
+        public IntPtr UrlReference;
         public uint ProvFlags;
         public uint UiContext;
-        public IntPtr SignatureSettings = IntPtr.Zero;
+        public IntPtr SignatureSettings;
     }
 }
