@@ -116,7 +116,7 @@ namespace InstallerExtractor
         {
             // Thresholds run from highest to lowest, so the first match is the newest version. For
             // example, 461814 passes 461808 and yields "4.7.2 or later".
-            if ( releaseKey >= 533325 )
+            if ( releaseKey >= 533320 )
             {
                 version = "4.8.1 or later";
                 return true;
@@ -194,11 +194,13 @@ namespace InstallerExtractor
         {
             ExtractorMessages.SendToLog.LogCheckProcessStarted( "IsAdmin" );
 
-            var identity  = WindowsIdentity.GetCurrent();
-            var principal = new WindowsPrincipal( identity );
+            using ( var identity = WindowsIdentity.GetCurrent() )
+            {
+                var principal = new WindowsPrincipal( identity );
 
-            // Under UAC, an unelevated process of an administrator account gets false here.
-            return principal.IsInRole( WindowsBuiltInRole.Administrator );
+                // Under UAC, an unelevated process of an administrator account gets false here.
+                return principal.IsInRole( WindowsBuiltInRole.Administrator );
+            }
         }
 
         private static Lazy<ExtractorProperties> PropertiesFactory { get; } =

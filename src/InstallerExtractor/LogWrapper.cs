@@ -43,8 +43,14 @@ namespace InstallerExtractor
                 if (Options.LogPath.IsNotNullOrWhiteSpace())
                 {
                     var log = new ExtractorLog(Path.Combine(Options.LogPath, LogFileName));
-                    log.WriteLine(msg);
-                    log.Close();
+                    try
+                    {
+                        log.WriteLine(msg);
+                    }
+                    finally
+                    {
+                        log.Close();
+                    }
                 }
                 else
                 {
@@ -60,8 +66,14 @@ namespace InstallerExtractor
                 if (Options.LogPath.IsNotNullOrWhiteSpace())
                 {
                     var log = new ExtractorLog(Path.Combine(Options.LogPath, LogFileName));
-                    log.WriteWithoutDataLine(msg);
-                    log.Close();
+                    try
+                    {
+                        log.WriteWithoutDataLine(msg);
+                    }
+                    finally
+                    {
+                        log.Close();
+                    }
                 }
             }
         }
@@ -156,7 +168,7 @@ namespace InstallerExtractor
                                               GetCompanyFolderName());
                 Directory.CreateDirectory(baseFolder);
                 var grants = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
-                                                      FileSystemRights.FullControl,
+                                                      FileSystemRights.ReadAndExecute | FileSystemRights.Write,
                                                       InheritanceFlags.ContainerInherit |
                                                       InheritanceFlags.ObjectInherit,
                                                       PropagationFlags.InheritOnly,

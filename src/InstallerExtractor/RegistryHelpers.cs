@@ -17,15 +17,23 @@ namespace InstallerExtractor
         public static RegistryKey GetRegistryKey(string keyPath, RegistryView view, bool rights = false)
         {
             var rkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
-            return string.IsNullOrEmpty(keyPath)
-                       ? rkey
-                       : rkey.OpenSubKey(keyPath, rights);
+            if (string.IsNullOrEmpty(keyPath))
+            {
+                return rkey;
+            }
+
+            using (rkey)
+            {
+                return rkey.OpenSubKey(keyPath, rights);
+            }
         }
 
         public static object GetRegistryValue(string keyPath, string keyName, RegistryView view)
         {
-            var rkey = GetRegistryKey(keyPath, view);
-            return rkey.GetValue(keyName);
+            using (var rkey = GetRegistryKey(keyPath, view))
+            {
+                return rkey?.GetValue(keyName);
+            }
         }
 
         public static void SetValueRegistryKey(string keyPath,
@@ -34,14 +42,20 @@ namespace InstallerExtractor
                                                RegistryView view,
                                                RegistryValueKind kind)
         {
-            var rkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
-            var key = rkey.CreateSubKey(keyPath);
-            key?.SetValue(keyName, value, kind);
+            using (var rkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+            using (var key = rkey.CreateSubKey(keyPath))
+            {
+                key?.SetValue(keyName, value, kind);
+            }
         }
 
         public static void SetStringValue(string keyPath, string keyName, string value)
         {
-            var rView = (GetRegistryKey32(keyPath) ?? GetRegistryKey(keyPath)).View;
+            RegistryView rView;
+            using (var rkey = GetRegistryKey32(keyPath) ?? GetRegistryKey(keyPath))
+            {
+                rView = rkey?.View ?? SystemView;
+            }
             SetValueRegistryKey(keyPath, keyName, value, rView, RegistryValueKind.String);
         }
 

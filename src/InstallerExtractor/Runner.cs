@@ -66,6 +66,7 @@ namespace InstallerExtractor
                                   StartInfo = startInfo,
                                   EnableRaisingEvents = true
                               };
+            var exitCode = ReturnCodes.UndefinedError;
             try
             {
                 var extracted = await ExtractBootExe(this, bootExe);
@@ -77,6 +78,7 @@ namespace InstallerExtractor
                     burnProcess.Start();
                     LogWrapper.WriteLine(" ... >");
                     burnProcess.WaitForExit();
+                    exitCode = burnProcess.ExitCode;
                 }
             }
             catch (Exception e)
@@ -85,7 +87,8 @@ namespace InstallerExtractor
             }
             finally
             {
-                await FinalActions(burnProcess.ExitCode);
+                await FinalActions(exitCode);
+                burnProcess.Dispose();
             }
         }
 
@@ -118,7 +121,7 @@ namespace InstallerExtractor
                     var waitStarted = DateTime.Now;
                     while (true)
                     {
-                        if (!File.Exists(fileName))
+                        if (!File.Exists(fileName) && DateTime.Now - waitStarted < TimeSpan.FromMinutes(2))
                         {
                             continue;
                         }

@@ -76,6 +76,25 @@ namespace InstallerExtractor.Tests
         }
 
         [Fact]
+        public void AMissingKeyReadsAsNullAndIsCreatedWhenAValueIsSet()
+        {
+            try
+            {
+                Assert.Null(RegistryHelpers.GetRegistryValue(Uninstall, "BundleResumeCommandLine", RegistryView.Registry32));
+
+                RegistryHelpers.SetStringValue(Uninstall, "BundleResumeCommandLine", "-burn.runonce");
+                using (var bundle = Registry.LocalMachine.OpenSubKey(Uninstall))
+                {
+                    Assert.Equal("-burn.runonce", bundle.GetValue("BundleResumeCommandLine"));
+                }
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows", false);
+            }
+        }
+
+        [Fact]
         public void DelayedRemovalLogsAFailedCallInsteadOfThrowing()
         {
             var folder = ExtractorTools.GetTemporaryDirectory();
