@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Windows;
 
 namespace InstallerExtractor
 {
@@ -52,7 +51,7 @@ namespace InstallerExtractor
 
         public static bool IsNotNullOrWhiteSpace(this string value)
         {
-            return !(string.IsNullOrWhiteSpace(value) || string.IsNullOrEmpty(value));
+            return !string.IsNullOrWhiteSpace(value);
         }
 
         public static string FirstCharToUpper(this string value)

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using InstallerExtractor.PInvokeImplementation;
 using InstallerExtractor.Resources;
 using InstallerExtractorRes;
-using Path = System.IO.Path;
 
 namespace InstallerExtractor
 {

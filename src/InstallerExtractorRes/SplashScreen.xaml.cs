@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading;
 using System.Windows;
 using InstallerExtractor;
@@ -161,12 +160,11 @@ namespace InstallerExtractorRes
                 // WaitAny returns the index of the signalled handle. When both are set, the lowest
                 // index wins, so the external event is handled first.
                 runClose = (SplashScreenCloseEventsKind) WaitHandle.WaitAny(
-                                                                             new EventWaitHandle[]
+                                                                             new WaitHandle[]
                                                                              {
                                                                                  _closeSplashScreenWindow,
                                                                                  _finishedWait
-                                                                             }.Cast<WaitHandle>()
-                                                                              .ToArray()
+                                                                             }
                                                                            );
             }
             catch ( Exception ex )
@@ -193,7 +191,7 @@ namespace InstallerExtractorRes
             }
         }
 
-        private void SplashScreen_Loaded(object sender, System.Windows.RoutedEventArgs e)
+        private void SplashScreen_Loaded(object sender, RoutedEventArgs e)
         {
             // Stops a second waiter thread from starting if Loaded is raised again.
             if ( _isLoaded )

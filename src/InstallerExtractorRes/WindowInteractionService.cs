@@ -95,7 +95,7 @@ namespace InstallerExtractorRes
         internal static void Invoke(Action eventAction, bool background = false)
         {
             // Waits only until the thread has started, not until the action finishes.
-            InternalInvoke( eventAction, background ).ConfigureAwait( true ).GetAwaiter().GetResult();
+            InternalInvoke( eventAction, background ).GetAwaiter().GetResult();
         }
 
         private static Task InternalInvoke(Action task, bool background = false, CancellationToken ct = default )
