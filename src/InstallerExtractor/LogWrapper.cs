@@ -110,25 +110,25 @@ namespace InstallerExtractor
         {
             lock (SyncObject)
             {
-                var atributes = GetType().Assembly.GetCustomAttributes(false);
+                var attributes = GetType().Assembly.GetCustomAttributes(false);
                 
                 var raw = string.Empty;
 
-                foreach (var atribute in atributes)
+                foreach (var attribute in attributes)
                 {
-                    var atributeType = atribute.GetType();
+                    var attributeType = attribute.GetType();
 
-                    if (atributeType == typeof(AssemblyProductAttribute))
+                    if (attributeType == typeof(AssemblyProductAttribute))
                     {
-                        raw = ((AssemblyProductAttribute) atribute).Product;
+                        raw = ((AssemblyProductAttribute) attribute).Product;
                     }
-                    else if (atributeType == typeof(AssemblyInformationalVersionAttribute))
+                    else if (attributeType == typeof(AssemblyInformationalVersionAttribute))
                     {
-                        Options.ProductVersion = ((AssemblyInformationalVersionAttribute) atribute).InformationalVersion;
+                        Options.ProductVersion = ((AssemblyInformationalVersionAttribute) attribute).InformationalVersion;
                     }
-                    else if (atributeType == typeof(AssemblyFileVersionAttribute))
+                    else if (attributeType == typeof(AssemblyFileVersionAttribute))
                     {
-                        Options.BootsVersion = ((AssemblyFileVersionAttribute) atribute).Version;
+                        Options.BootsVersion = ((AssemblyFileVersionAttribute) attribute).Version;
                     }
                 }
 

@@ -14,7 +14,7 @@ namespace InstallerExtractor
 
         private static RegistryView SystemView => RegistryViewFactory.Value;
 
-        public static RegistryKey GetRegistryKey(string keyPath, RegistryView view, bool rights = false)
+        public static RegistryKey GetRegistryKey(string keyPath, RegistryView view, bool writable = false)
         {
             var rkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
             if (string.IsNullOrEmpty(keyPath))
@@ -24,7 +24,7 @@ namespace InstallerExtractor
 
             using (rkey)
             {
-                return rkey.OpenSubKey(keyPath, rights);
+                return rkey.OpenSubKey(keyPath, writable);
             }
         }
 
@@ -59,14 +59,14 @@ namespace InstallerExtractor
             SetValueRegistryKey(keyPath, keyName, value, rView, RegistryValueKind.String);
         }
 
-        public static RegistryKey GetRegistryKey(string keyPath, bool rights = false)
+        public static RegistryKey GetRegistryKey(string keyPath, bool writable = false)
         {
-            return GetRegistryKey(keyPath, SystemView, rights);
+            return GetRegistryKey(keyPath, SystemView, writable);
         }
 
-        public static RegistryKey GetRegistryKey32(string keyPath, bool rights = false)
+        public static RegistryKey GetRegistryKey32(string keyPath, bool writable = false)
         {
-            return GetRegistryKey(keyPath, RegistryView.Registry32, rights);
+            return GetRegistryKey(keyPath, RegistryView.Registry32, writable);
         }
     }
 }

@@ -213,11 +213,11 @@ namespace InstallerExtractor
             var diskRoot = Path.GetPathRoot(_tempFolder);
             var free = ExtractorTools.GetFreeMemory(diskRoot);
             var needToCheckSpace = WixToolsetResources.Boot.Length;
-            var durably = free - (long) (needToCheckSpace*1.5);
-            if (durably <= 0)
+            var balance = free - (long) (needToCheckSpace*1.5);
+            if (balance <= 0)
             {
                 ExtractorMessages.Log("RunnerCheckMemoryInnerException");
-                ExtractorMessages.SendToLog.SendNoMemory(_productName, durably);
+                ExtractorMessages.SendToLog.SendNoMemory(_productName, balance);
                 return false;
             }
             return true;
@@ -364,24 +364,24 @@ namespace InstallerExtractor
                 return string.Empty;
             }
 
-            var chips = argument.Split(new[] {"="}, StringSplitOptions.RemoveEmptyEntries).ToList();
-            if (chips.Count <= 1)
+            var parts = argument.Split(new[] {"="}, StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (parts.Count <= 1)
             {
                 return argument;
             }
 
-            if (Regex.IsMatch(chips.First().Trim(), @"(^[$-/:-?{-~!^_`\[\]@#\\""\t ])?[$-/:-?{-~!^`\[\]@#\\""\t ]"))
+            if (Regex.IsMatch(parts.First().Trim(), @"(^[$-/:-?{-~!^_`\[\]@#\\""\t ])?[$-/:-?{-~!^`\[\]@#\\""\t ]"))
             {
                 return argument;
             }
-            chips.RemoveAt(0);
+            parts.RemoveAt(0);
 
             var result = new StringBuilder(argument);
-            if (chips.Any(c => c.Contains("\"")))
+            if (parts.Any(c => c.Contains("\"")))
             {
                 result.Replace("\"", @"""""");
             }
-            if (chips.Any(c => c.Contains(" ") || c.Contains("\t") || chips.Count > 1))
+            if (parts.Any(c => c.Contains(" ") || c.Contains("\t") || parts.Count > 1))
             {
                 result.Insert(argument.IndexOf(@"=", StringComparison.OrdinalIgnoreCase) + 1, @"""");
                 result.Insert(result.Length, @"""");

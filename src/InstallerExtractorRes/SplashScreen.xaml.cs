@@ -150,7 +150,7 @@ namespace InstallerExtractorRes
         private async void WaitThread()
         {
             // If the wait throws, this default makes the window close instead of hiding.
-            var runClose = SplashScreenCloseEventsKind.InternalEvent;
+            var closeEvent = SplashScreenCloseEventsKind.InternalEvent;
 
             try
             {
@@ -159,7 +159,7 @@ namespace InstallerExtractorRes
 
                 // WaitAny returns the index of the signalled handle. When both are set, the lowest
                 // index wins, so the external event is handled first.
-                runClose = (SplashScreenCloseEventsKind) WaitHandle.WaitAny(
+                closeEvent = (SplashScreenCloseEventsKind) WaitHandle.WaitAny(
                                                                              new WaitHandle[]
                                                                              {
                                                                                  _closeSplashScreenWindow,
@@ -172,7 +172,7 @@ namespace InstallerExtractorRes
                 ex.HandleException( ExtractorMessages.Get("SplashScreenWaitThreadException") );
             }
 
-            switch ( runClose )
+            switch ( closeEvent )
             {
                 case SplashScreenCloseEventsKind.ExternalEvent:
                     // An external signal only hides the window and starts a fresh waiter, so the
@@ -187,7 +187,7 @@ namespace InstallerExtractorRes
                     break;
 
                 default:
-                    throw new ArgumentOutOfRangeException( "closeEvent" );
+                    throw new ArgumentOutOfRangeException( nameof(closeEvent) );
             }
         }
 

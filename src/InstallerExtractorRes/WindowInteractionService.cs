@@ -98,19 +98,19 @@ namespace InstallerExtractorRes
             InternalInvoke( eventAction, background ).GetAwaiter().GetResult();
         }
 
-        private static Task InternalInvoke(Action task, bool background = false, CancellationToken ct = default )
+        private static Task InternalInvoke(Action eventAction, bool background = false, CancellationToken ct = default )
         {
             return new TaskFactory( ct ).StartNew( () =>
             {
                 // WPF windows need an STA thread, so each action gets a new thread of its own.
-                var runner = new Thread( task.Invoke )
+                var thread = new Thread( eventAction.Invoke )
                              {
                                  IsBackground = background
                              };
 
-                runner.SetApartmentState( ApartmentState.STA );
+                thread.SetApartmentState( ApartmentState.STA );
 
-                runner.Start();
+                thread.Start();
             }, ct );
         }
 
