@@ -14,10 +14,10 @@ namespace InstallerExtractor
         public const int CustomErrorNoRights = 536870917;
 
         public static long LogError(this long returnCode, string message = null,
-                               bool successOperation = true, long invalidCode = 1,
+                               bool successOperation = true, long invalidCode = UndefinedError,
                                params long[] ignoreErrors)
         {
-            long actualReturnCode = successOperation ? 0 : 1;
+            long actualReturnCode = successOperation ? ErrorSuccess : UndefinedError;
 
             return LogError(ref returnCode, ref actualReturnCode, message, ignoreErrors);
         }
